@@ -1,0 +1,181 @@
+using CydaZo.Core;
+using System.Diagnostics;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace CydaZo
+{
+    public partial class SettingsWindow : Window
+    {
+        /// <summary>
+        /// Window owner; Verify_Click hands verification back to it after this dialog closes.
+        /// </summary>
+        private readonly MainWindow _main;
+        /// <summary>
+        /// Edits go straight into the shared App.Settings instance, so a folder change from
+        /// ChangeDir_Click stays in memory even after Cancel; only Save() persists it.
+        /// </summary>
+        private readonly UserSettings _s = App.Settings;
+
+        public SettingsWindow(MainWindow main)
+        {
+            InitializeComponent();
+            _main = main;
+            // Labels are set before LoadValues because the combo item lists also read Lang.T.
+            ApplyLanguage();
+            LoadValues();
+        }
+
+        private void ApplyLanguage()
+        {
+            Title = Lang.T("s_title");
+            TxtTitle.Text = Lang.T("s_title");
+            TGameDir.Text = Lang.T("s_game_dir");
+            TxtOpenFolder.Text = Lang.T("s_open_folder");
+            TxtChangeDir.Text = Lang.T("s_change");
+            TxtVerifyBtn.Text = Lang.T("s_verify_btn");
+            TLang.Text = Lang.T("s_language");
+            TBehavior.Text = Lang.T("s_behavior");
+            ChkCloseOnStart.Content = Lang.T("s_close_on_start");
+            ChkTray.Content = Lang.T("s_tray");
+            ChkAutoStart.Content = Lang.T("s_autostart");
+            TUpdates.Text = Lang.T("s_updates");
+            ChkAutoCheck.Content = Lang.T("s_autocheck");
+            TSpeed.Text = Lang.T("s_speed_limit");
+            ChkLowBw.Content = Lang.T("s_low_bw");
+            TCache.Text = Lang.T("s_cache");
+            TxtClearCache.Text = Lang.T("s_clear_cache");
+            TRegion.Text = Lang.T("s_region");
+            TAdvanced.Text = Lang.T("s_advanced");
+            TxtLogs.Text = Lang.T("s_open_logs");
+            TxtDiag.Text = Lang.T("s_diag");
+            TxtRestart.Text = Lang.T("s_restart");
+            BtnSave.Content = Lang.T("s_save");
+            BtnCancel.Content = Lang.T("s_cancel");
+        }
+
+        private void LoadValues()
+        {
+            TxtGamePath.Text = _s.GameDirectory;
+            // Item order is the contract with SaveValues: index 0 = auto, 1 = tr, 2 = en. Any
+            // other stored value shows as Automatic.
+            CmbLang.ItemsSource = new[] { Lang.T("s_lang_auto"), "Türkçe", "English" };
+            CmbLang.SelectedIndex = _s.Language == "tr" ? 1 : (_s.Language == "en" ? 2 : 0);
+
+            CmbSpeed.ItemsSource = new[] { Lang.T("s_unlimited"), "5 MB/s", "10 MB/s", "25 MB/s" };
+            // Only 5, 10 and 25 map to an item; any other stored limit, including 0, shows as
+            // Unlimited and is saved back as 0.
+            CmbSpeed.SelectedIndex = _s.SpeedLimitMBps == 5 ? 1 : _s.SpeedLimitMBps == 10 ? 2 : _s.SpeedLimitMBps == 25 ? 3 : 0;
+
+            CmbRegion.ItemsSource = new[] { Lang.T("s_region_auto"), Lang.T("s_region_tr"), Lang.T("s_region_eu") };
+            // Index order must match the switch in SaveValues; unknown regions fall back to index
+            // 0 ("auto").
+            CmbRegion.SelectedIndex = _s.DownloadRegion == "turkey" ? 1 : _s.DownloadRegion == "europe" ? 2 : 0;
+
+            ChkCloseOnStart.IsChecked = _s.CloseOnGameStart;
+            ChkTray.IsChecked = _s.MinimizeToTray;
+            ChkAutoStart.IsChecked = _s.AutoStartWithWindows;
+            ChkAutoCheck.IsChecked = _s.AutoCheckUpdates;
+            ChkLowBw.IsChecked = _s.LowBandwidthMode;
+            RefreshCacheSize();
+        }
+
+        /// <summary>
+        /// Recomputes the on-disk cache size each call; shown as "Cache: {0}" with the formatted
+        /// byte count.
+        /// </summary>
+        private void RefreshCacheSize() =>
+            TxtCacheSize.Text = Lang.T("s_cache_used", PatchService.FormatBytes(PatchService.CacheSizeBytes()));
+
+        /// <summary>
+        /// The window has no system chrome (WindowStyle None), so the header border is the only
+        /// drag handle.
+        /// </summary>
+        private void Header_Drag(object s, MouseButtonEventArgs e) { if (e.ButtonState == MouseButtonState.Pressed) DragMove(); }
+
+        private void OpenFolder_Click(object s, RoutedEventArgs e)
+        {
+            // Does nothing when the configured folder is missing, rather than letting Explorer
+            // open a default location.
+            if (Directory.Exists(_s.GameDirectory))
+                Process.Start("explorer.exe", _s.GameDirectory);
+        }
+
+        private void ChangeDir_Click(object s, RoutedEventArgs e)
+        {
+            using var dlg = new System.Windows.Forms.FolderBrowserDialog
+            {
+                Description = Lang.T("s_pick_folder"),
+                UseDescriptionForTitle = true
+            };
+            if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            {
+                // Written to settings at once but not persisted until SaveValues runs.
+                _s.GameDirectory = dlg.SelectedPath;
+                TxtGamePath.Text = dlg.SelectedPath;
+            }
+        }
+
+        private async void Verify_Click(object s, RoutedEventArgs e)
+        {
+            // Settings are saved first so verification uses the chosen folder and region; the
+            // dialog closes before the long-running await.
+            SaveValues(); Close();
+            await _main.VerifyFilesAsync();
+        }
+
+        private void ClearCache_Click(object s, RoutedEventArgs e)
+        {
+            PatchService.ClearCache();
+            RefreshCacheSize();
+        }
+
+        private void OpenLogs_Click(object s, RoutedEventArgs e)
+        {
+            // Creates the folder first so Explorer has an existing path to open.
+            Directory.CreateDirectory(AppConfig.LogDir);
+            Process.Start("explorer.exe", AppConfig.LogDir);
+        }
+
+        private void Diag_Click(object s, RoutedEventArgs e)
+        {
+            var path = Logger.CreateDiagnosticReport(_s);
+            // "/select," makes Explorer open the containing folder with the report highlighted;
+            // quotes keep paths with spaces intact.
+            Process.Start("explorer.exe", $"/select,\"{path}\"");
+        }
+
+        private void Restart_Click(object s, RoutedEventArgs e)
+        {
+            // Persist before starting the new instance so it reads the current choices, then shut
+            // this one down.
+            SaveValues();
+            Process.Start(Environment.ProcessPath!);
+            Application.Current.Shutdown();
+        }
+
+        private void SaveValues()
+        {
+            // Combo index to stored value; -1 (nothing selected) falls to the default arm.
+            _s.Language = CmbLang.SelectedIndex switch { 1 => "tr", 2 => "en", _ => "auto" };
+            _s.SpeedLimitMBps = CmbSpeed.SelectedIndex switch { 1 => 5, 2 => 10, 3 => 25, _ => 0 };
+            _s.DownloadRegion = CmbRegion.SelectedIndex switch { 1 => "turkey", 2 => "europe", _ => "auto" };
+            _s.CloseOnGameStart = ChkCloseOnStart.IsChecked == true;
+            _s.MinimizeToTray = ChkTray.IsChecked == true;
+            _s.AutoStartWithWindows = ChkAutoStart.IsChecked == true;
+            _s.AutoCheckUpdates = ChkAutoCheck.IsChecked == true;
+            _s.LowBandwidthMode = ChkLowBw.IsChecked == true;
+            _s.Save();
+            // Shortcut is created or removed on every save, matching the checkbox state.
+            AutoStart.Set(_s.AutoStartWithWindows);
+            // Switches later Lang.T lookups; labels already on screen are not re-translated here.
+            Core.Lang.Set(_s.EffectiveLanguage);
+        }
+
+        private void Save_Click(object s, RoutedEventArgs e) { SaveValues(); Close(); }
+
+        private void Cancel_Click(object s, RoutedEventArgs e) => Close();
+    }
+}
