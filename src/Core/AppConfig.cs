@@ -8,7 +8,7 @@ namespace CydaZo.Core
     /// </summary>
     public static class AppConfig
     {
-        public const string PatchBaseUrl = "https://patch-server.example/cache/patcher/";
+        public static readonly string PatchBaseUrl = Environment.GetEnvironmentVariable("PATCH_BASE_URL") ?? "https://patch-server.example/cache/patcher/";
         public const string ManifestFile = "manifest.json";
         public const string AnnouncementsFile = "announcements.json";
         public const string GameExeName = "Raldenia.bin";
