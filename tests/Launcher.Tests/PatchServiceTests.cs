@@ -36,14 +36,13 @@ public sealed class PatchServiceTests : IClassFixture<PatchServerFixture>, IDisp
 
     private string GamePath(string path) => Path.Combine(_settings.GameDirectory, path);
 
-    private static PatchFile Copy(PatchFile f) => new() { Path = f.Path, Size = f.Size, Md5 = f.Md5 };
-
-    /// <summary>Records each report as it is made (Progress&lt;T&gt; would post it later).</summary>
-    private sealed class Recorder : IProgress<PatchProgress>
+    /// <summary>Hands each report on as it is made (Progress&lt;T&gt; would post it later).</summary>
+    private sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
     {
-        public readonly List<(long Downloaded, long Total)> Reports = new();
-        public void Report(PatchProgress p) => Reports.Add((p.DownloadedBytes, p.TotalBytes));
+        public void Report(T value) => report(value);
     }
+
+    private static readonly IProgress<PatchProgress> NoProgress = new SyncProgress<PatchProgress>(_ => { });
 
     private async Task<(PatchService Service, PatchManifest Manifest)> FetchAsync()
     {
@@ -60,7 +59,7 @@ public sealed class PatchServiceTests : IClassFixture<PatchServerFixture>, IDisp
         var outdated = await service.GetOutdatedFilesAsync(manifest, fullHashCheck: false);
         Assert.Equal(manifest.Files.Count, outdated.Count);
 
-        await service.DownloadFilesAsync(outdated, new Recorder());
+        await service.DownloadFilesAsync(outdated, NoProgress);
 
         foreach (var f in manifest.Files)
             Assert.Equal(_server.ServerBytes(f.Path), File.ReadAllBytes(GamePath(f.Path)));
@@ -76,12 +75,12 @@ public sealed class PatchServiceTests : IClassFixture<PatchServerFixture>, IDisp
         var bytes = _server.ServerBytes(big.Path);
         Directory.CreateDirectory(AppConfig.CacheDir);
         File.WriteAllBytes(Path.Combine(AppConfig.CacheDir, "big.bin.part"), bytes[..(bytes.Length / 2)]);
-        var progress = new Recorder();
+        (long Downloaded, long Total) last = default;
 
-        await service.DownloadFilesAsync(new List<PatchFile> { big }, progress);
+        await service.DownloadFilesAsync(new List<PatchFile> { big }, new SyncProgress<PatchProgress>(p => last = (p.DownloadedBytes, p.TotalBytes)));
 
         Assert.Equal(bytes, File.ReadAllBytes(GamePath(big.Path)));
-        Assert.Equal(progress.Reports[^1].Total, progress.Reports[^1].Downloaded);
+        Assert.Equal(last.Total, last.Downloaded);
         Assert.Contains(_server.Output, line => line.Contains("GET " + _server.Url + "files/big.bin - 206"));
     }
 
@@ -93,7 +92,7 @@ public sealed class PatchServiceTests : IClassFixture<PatchServerFixture>, IDisp
         Directory.CreateDirectory(Path.Combine(AppConfig.CacheDir, "sub dir"));
         File.WriteAllBytes(Path.Combine(AppConfig.CacheDir, "sub dir", "a b.txt.part"), new byte[nested.Size + 10]);
 
-        await service.DownloadFilesAsync(new List<PatchFile> { nested }, new Recorder());
+        await service.DownloadFilesAsync(new List<PatchFile> { nested }, NoProgress);
 
         Assert.Equal(_server.ServerBytes(nested.Path), File.ReadAllBytes(GamePath(nested.Path)));
     }
@@ -102,7 +101,7 @@ public sealed class PatchServiceTests : IClassFixture<PatchServerFixture>, IDisp
     public async Task VerifyFindsSameSizeCorruptionThatTheQuickCheckMissesAndRepairsIt()
     {
         var (service, manifest) = await FetchAsync();
-        await service.DownloadFilesAsync(manifest.Files, new Recorder());
+        await service.DownloadFilesAsync(manifest.Files, NoProgress);
         var corrupt = File.ReadAllBytes(GamePath("big.bin"));
         corrupt[1000] ^= 0xFF;
         File.WriteAllBytes(GamePath("big.bin"), corrupt);
@@ -112,28 +111,23 @@ public sealed class PatchServiceTests : IClassFixture<PatchServerFixture>, IDisp
         Assert.Equal(new[] { "sub dir/a b.txt" }, quick.Select(f => f.Path));
 
         var scanned = new List<string>();
-        var full = await service.GetOutdatedFilesAsync(manifest, fullHashCheck: true, new SyncStatus(scanned.Add));
+        var full = await service.GetOutdatedFilesAsync(manifest, fullHashCheck: true, new SyncProgress<string>(scanned.Add));
         Assert.Equal(new[] { "big.bin", "sub dir/a b.txt" }, full.Select(f => f.Path).Order());
         Assert.Contains("big.bin", scanned);
 
-        await service.DownloadFilesAsync(full, new Recorder());
+        await service.DownloadFilesAsync(full, NoProgress);
         Assert.Equal(_server.ServerBytes("big.bin"), File.ReadAllBytes(GamePath("big.bin")));
         Assert.Empty(await service.GetOutdatedFilesAsync(manifest, fullHashCheck: true));
-    }
-
-    private sealed class SyncStatus(Action<string> report) : IProgress<string>
-    {
-        public void Report(string value) => report(value);
     }
 
     [Fact]
     public async Task AWrongMd5IsRefusedAndLeavesNoPart()
     {
         var (service, manifest) = await FetchAsync();
-        var file = Copy(manifest.Files.Single(f => f.Path == "sub dir/a b.txt"));
+        var file = manifest.Files.Single(f => f.Path == "sub dir/a b.txt");
         file.Md5 = new string('0', 32);
 
-        var ex = await Assert.ThrowsAsync<PatchException>(() => service.DownloadFilesAsync(new List<PatchFile> { file }, new Recorder()));
+        var ex = await Assert.ThrowsAsync<PatchException>(() => service.DownloadFilesAsync(new List<PatchFile> { file }, NoProgress));
 
         Assert.Equal(Lang.T("err_hash"), ex.Message);
         Assert.Equal(0, PatchService.CacheSizeBytes());
@@ -144,10 +138,10 @@ public sealed class PatchServiceTests : IClassFixture<PatchServerFixture>, IDisp
     public async Task ASizeTheServerCannotFillIsRefused()
     {
         var (service, manifest) = await FetchAsync();
-        var file = Copy(manifest.Files.Single(f => f.Path == "sub dir/a b.txt"));
+        var file = manifest.Files.Single(f => f.Path == "sub dir/a b.txt");
         file.Size += 10;
 
-        var ex = await Assert.ThrowsAsync<PatchException>(() => service.DownloadFilesAsync(new List<PatchFile> { file }, new Recorder()));
+        var ex = await Assert.ThrowsAsync<PatchException>(() => service.DownloadFilesAsync(new List<PatchFile> { file }, NoProgress));
 
         Assert.Equal(Lang.T("err_size"), ex.Message);
         Assert.False(File.Exists(GamePath(file.Path)));
@@ -157,12 +151,12 @@ public sealed class PatchServiceTests : IClassFixture<PatchServerFixture>, IDisp
     public async Task AManifestPathLeavingTheGameFolderIsRefused()
     {
         var (service, manifest) = await FetchAsync();
-        var escaping = Copy(manifest.Files.Single(f => f.Path == "sub dir/a b.txt"));
+        var escaping = manifest.Files.Single(f => f.Path == "sub dir/a b.txt");
         escaping.Path = "../x";
         manifest.Files = new List<PatchFile> { escaping };
 
         var check = await Assert.ThrowsAsync<PatchException>(() => service.GetOutdatedFilesAsync(manifest, fullHashCheck: false));
-        var download = await Assert.ThrowsAsync<PatchException>(() => service.DownloadFilesAsync(manifest.Files, new Recorder()));
+        var download = await Assert.ThrowsAsync<PatchException>(() => service.DownloadFilesAsync(manifest.Files, NoProgress));
 
         Assert.Equal(Lang.T("err_json"), check.Message);
         Assert.Equal(Lang.T("err_json"), download.Message);
@@ -204,7 +198,7 @@ public sealed class PatchServiceTests : IClassFixture<PatchServerFixture>, IDisp
         var (service, manifest) = await FetchAsync();
         var clock = Stopwatch.StartNew();
 
-        await service.DownloadFilesAsync(manifest.Files.Where(f => f.Path == "big.bin").ToList(), new Recorder());
+        await service.DownloadFilesAsync(manifest.Files.Where(f => f.Path == "big.bin").ToList(), NoProgress);
 
         Assert.True(clock.Elapsed >= TimeSpan.FromSeconds(0.5), $"took {clock.Elapsed}");
     }
