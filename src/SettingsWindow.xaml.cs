@@ -14,8 +14,8 @@ namespace CydaZo
         /// </summary>
         private readonly MainWindow _main;
         /// <summary>
-        /// Edits go straight into the shared App.Settings instance, so a folder change from
-        /// ChangeDir_Click stays in memory even after Cancel; only Save() persists it.
+        /// Edits reach the shared App.Settings instance only through SaveValues, so Cancel
+        /// discards them, a folder picked in ChangeDir_Click included.
         /// </summary>
         private readonly UserSettings _s = App.Settings;
 
@@ -97,10 +97,10 @@ namespace CydaZo
 
         private void OpenFolder_Click(object s, RoutedEventArgs e)
         {
-            // Does nothing when the configured folder is missing, rather than letting Explorer
+            // Does nothing when the shown folder is missing, rather than letting Explorer
             // open a default location.
-            if (Directory.Exists(_s.GameDirectory))
-                Process.Start("explorer.exe", _s.GameDirectory);
+            if (Directory.Exists(TxtGamePath.Text))
+                Process.Start("explorer.exe", TxtGamePath.Text);
         }
 
         private void ChangeDir_Click(object s, RoutedEventArgs e)
@@ -112,8 +112,7 @@ namespace CydaZo
             };
             if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                // Written to settings at once but not persisted until SaveValues runs.
-                _s.GameDirectory = dlg.SelectedPath;
+                // Only shown here; SaveValues writes it to settings.
                 TxtGamePath.Text = dlg.SelectedPath;
             }
         }
@@ -158,6 +157,7 @@ namespace CydaZo
 
         private void SaveValues()
         {
+            _s.GameDirectory = TxtGamePath.Text;
             // Combo index to stored value; -1 (nothing selected) falls to the default arm.
             _s.Language = CmbLang.SelectedIndex switch { 1 => "tr", 2 => "en", _ => "auto" };
             _s.SpeedLimitMBps = CmbSpeed.SelectedIndex switch { 1 => 5, 2 => 10, 3 => 25, _ => 0 };

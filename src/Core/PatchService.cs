@@ -204,8 +204,8 @@ public class PatchService
             // Var olan .part dosyasından devam (HTTP Range), yoksa 0'dan
             long existing = File.Exists(partPath) ? new FileInfo(partPath).Length : 0;
             // A .part larger than expected can't be a valid prefix, so it is discarded and
-            // downloaded from zero.
-            if (existing > f.Size) { TryDelete(partPath); existing = 0; }
+            // downloaded from zero; the f.Size bytes pre-counted for it leave the progress.
+            if (existing > f.Size) { TryDelete(partPath); p.DownloadedBytes -= f.Size; existing = 0; }
             // Zero-byte files skip HTTP entirely. An empty .part is created so the existence and
             // size checks below pass.
             if (f.Size == 0)
