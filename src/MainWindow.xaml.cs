@@ -226,7 +226,7 @@ public partial class MainWindow : Window
 
     private void Play_Click(object s, RoutedEventArgs e)
     {
-        var exe = Path.Combine(App.Settings.GameDirectory, "Raldenia.bin");
+        var exe = Path.Combine(App.Settings.GameDirectory, AppConfig.GameExeName);
         if (!File.Exists(exe))
         {
             MessageBox.Show(Lang.T("game_not_found") + "\n\n" + exe, Lang.T("error"));

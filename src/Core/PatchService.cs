@@ -64,7 +64,7 @@ public class PatchService
     {
         // The Unix-seconds query value changes every second, which keeps caches from serving an
         // old manifest.
-        var url = BaseUrl + "manifest.json?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var url = BaseUrl + AppConfig.ManifestFile + "?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         HttpResponseMessage resp;
         try
         {
@@ -119,7 +119,7 @@ public class PatchService
         // is optional.
         try
         {
-            var url = BaseUrl + "announcements.json?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var url = BaseUrl + AppConfig.AnnouncementsFile + "?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var raw = await _http.GetStringAsync(url, ct);
             return JsonSerializer.Deserialize<AnnouncementList>(raw) ?? new AnnouncementList();
         }
