@@ -17,7 +17,7 @@ namespace CydaZo
         /// Edits reach the shared App.Settings instance only through SaveValues, so Cancel
         /// discards them, a folder picked in ChangeDir_Click included.
         /// </summary>
-        private readonly UserSettings _s = App.Settings;
+        private readonly UserSettings _settings = App.Settings;
 
         public SettingsWindow(MainWindow main)
         {
@@ -58,27 +58,27 @@ namespace CydaZo
 
         private void LoadValues()
         {
-            TxtGamePath.Text = _s.GameDirectory;
+            TxtGamePath.Text = _settings.GameDirectory;
             // Item order is the contract with SaveValues: index 0 = auto, 1 = tr, 2 = en. Any
             // other stored value shows as Automatic.
             CmbLang.ItemsSource = new[] { Lang.T("s_lang_auto"), "Türkçe", "English" };
-            CmbLang.SelectedIndex = _s.Language == "tr" ? 1 : (_s.Language == "en" ? 2 : 0);
+            CmbLang.SelectedIndex = _settings.Language == "tr" ? 1 : (_settings.Language == "en" ? 2 : 0);
 
             CmbSpeed.ItemsSource = new[] { Lang.T("s_unlimited"), "5 MB/s", "10 MB/s", "25 MB/s" };
             // Only 5, 10 and 25 map to an item; any other stored limit, including 0, shows as
             // Unlimited and is saved back as 0.
-            CmbSpeed.SelectedIndex = _s.SpeedLimitMBps == 5 ? 1 : _s.SpeedLimitMBps == 10 ? 2 : _s.SpeedLimitMBps == 25 ? 3 : 0;
+            CmbSpeed.SelectedIndex = _settings.SpeedLimitMBps == 5 ? 1 : _settings.SpeedLimitMBps == 10 ? 2 : _settings.SpeedLimitMBps == 25 ? 3 : 0;
 
             CmbRegion.ItemsSource = new[] { Lang.T("s_region_auto"), Lang.T("s_region_tr"), Lang.T("s_region_eu") };
             // Index order must match the switch in SaveValues; unknown regions fall back to index
             // 0 ("auto").
-            CmbRegion.SelectedIndex = _s.DownloadRegion == "turkey" ? 1 : _s.DownloadRegion == "europe" ? 2 : 0;
+            CmbRegion.SelectedIndex = _settings.DownloadRegion == "turkey" ? 1 : _settings.DownloadRegion == "europe" ? 2 : 0;
 
-            ChkCloseOnStart.IsChecked = _s.CloseOnGameStart;
-            ChkTray.IsChecked = _s.MinimizeToTray;
-            ChkAutoStart.IsChecked = _s.AutoStartWithWindows;
-            ChkAutoCheck.IsChecked = _s.AutoCheckUpdates;
-            ChkLowBw.IsChecked = _s.LowBandwidthMode;
+            ChkCloseOnStart.IsChecked = _settings.CloseOnGameStart;
+            ChkTray.IsChecked = _settings.MinimizeToTray;
+            ChkAutoStart.IsChecked = _settings.AutoStartWithWindows;
+            ChkAutoCheck.IsChecked = _settings.AutoCheckUpdates;
+            ChkLowBw.IsChecked = _settings.LowBandwidthMode;
             RefreshCacheSize();
         }
 
@@ -140,7 +140,7 @@ namespace CydaZo
 
         private void Diag_Click(object s, RoutedEventArgs e)
         {
-            var path = Logger.CreateDiagnosticReport(_s);
+            var path = Logger.CreateDiagnosticReport(_settings);
             // "/select," makes Explorer open the containing folder with the report highlighted;
             // quotes keep paths with spaces intact.
             Process.Start("explorer.exe", $"/select,\"{path}\"");
@@ -157,21 +157,21 @@ namespace CydaZo
 
         private void SaveValues()
         {
-            _s.GameDirectory = TxtGamePath.Text;
+            _settings.GameDirectory = TxtGamePath.Text;
             // Combo index to stored value; -1 (nothing selected) falls to the default arm.
-            _s.Language = CmbLang.SelectedIndex switch { 1 => "tr", 2 => "en", _ => "auto" };
-            _s.SpeedLimitMBps = CmbSpeed.SelectedIndex switch { 1 => 5, 2 => 10, 3 => 25, _ => 0 };
-            _s.DownloadRegion = CmbRegion.SelectedIndex switch { 1 => "turkey", 2 => "europe", _ => "auto" };
-            _s.CloseOnGameStart = ChkCloseOnStart.IsChecked == true;
-            _s.MinimizeToTray = ChkTray.IsChecked == true;
-            _s.AutoStartWithWindows = ChkAutoStart.IsChecked == true;
-            _s.AutoCheckUpdates = ChkAutoCheck.IsChecked == true;
-            _s.LowBandwidthMode = ChkLowBw.IsChecked == true;
-            _s.Save();
+            _settings.Language = CmbLang.SelectedIndex switch { 1 => "tr", 2 => "en", _ => "auto" };
+            _settings.SpeedLimitMBps = CmbSpeed.SelectedIndex switch { 1 => 5, 2 => 10, 3 => 25, _ => 0 };
+            _settings.DownloadRegion = CmbRegion.SelectedIndex switch { 1 => "turkey", 2 => "europe", _ => "auto" };
+            _settings.CloseOnGameStart = ChkCloseOnStart.IsChecked == true;
+            _settings.MinimizeToTray = ChkTray.IsChecked == true;
+            _settings.AutoStartWithWindows = ChkAutoStart.IsChecked == true;
+            _settings.AutoCheckUpdates = ChkAutoCheck.IsChecked == true;
+            _settings.LowBandwidthMode = ChkLowBw.IsChecked == true;
+            _settings.Save();
             // Shortcut is created or removed on every save, matching the checkbox state.
-            AutoStart.Set(_s.AutoStartWithWindows);
+            AutoStart.Set(_settings.AutoStartWithWindows);
             // Switches later Lang.T lookups; labels already on screen are not re-translated here.
-            Core.Lang.Set(_s.EffectiveLanguage);
+            Core.Lang.Set(_settings.EffectiveLanguage);
         }
 
         private void Save_Click(object s, RoutedEventArgs e) { SaveValues(); Close(); }

@@ -26,7 +26,7 @@ namespace CydaZo.Core
         /// throwing.
         /// </summary>
         public static string T(string key) =>
-            D.TryGetValue(key, out var p) ? (_lang == "tr" ? p.tr : p.en) : key;
+            Translations.TryGetValue(key, out var p) ? (_lang == "tr" ? p.tr : p.en) : key;
 
         /// <summary>
         /// Format placeholders such as {0} are filled after lookup, e.g. T("s_cache_used", "12 MB")
@@ -36,7 +36,7 @@ namespace CydaZo.Core
             string.Format(T(key), args);
 
         // key => (tr, en)
-        private static readonly Dictionary<string, (string tr, string en)> D = new()
+        private static readonly Dictionary<string, (string tr, string en)> Translations = new()
         {
             // --- Ana ekran ---
             ["home"]             = ("ANASAYFA", "HOME"),
