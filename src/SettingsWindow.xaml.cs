@@ -171,7 +171,7 @@ namespace CydaZo
             // Shortcut is created or removed on every save, matching the checkbox state.
             AutoStart.Set(_settings.AutoStartWithWindows);
             // Switches later Lang.T lookups; labels already on screen are not re-translated here.
-            Core.Lang.Set(_settings.EffectiveLanguage);
+            Lang.Set(_settings.EffectiveLanguage);
         }
 
         private void Save_Click(object s, RoutedEventArgs e) { SaveValues(); Close(); }
